@@ -1,0 +1,6 @@
+namespace ValvoVio.Classes;
+
+internal static class VarGlobals
+{
+    public static string GlobalRootDocsPath = String.Empty;
+}
