@@ -15,16 +15,14 @@ using Serilog.Context;
 using Serilog.Events;
 using Serilog.Templates.Themes;
 using SerilogTracing.Expressions;
-using SerilogTracing.Instrumentation.AspNetCore;
 using BralaLin.Interfaces;
 using BelbeRia.Classes;
 using BelbeRia.Filters;
-using BelbeRia.Middleware;
 using BelbeRia.Services;
 using System.Net;
 using System.Reflection;
 using System.Text.Json.Serialization;
-using static PublicVariables.Utility.AppPath;
+using ValvoVio;
 
 internal class Program
 {
@@ -200,6 +198,7 @@ internal class Program
             builder.Services.AddHangfire(config =>
             {
                 config.UseSerilogLogProvider();
+                config.UseInMemoryStorage();
             });
 
             builder.Services.AddHangfireServer();
@@ -340,7 +339,7 @@ internal class Program
                 swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{scheme}://{httpReq.Host.Value}{basePath}" } };
             });
 
-            options.SerializeAsV2 = true;
+            options.OpenApiVersion = Microsoft.OpenApi.OpenApiSpecVersion.OpenApi2_0;
             options.RouteTemplate = "swagger/{documentName}/swaggerV2.json";
         });
 
@@ -352,7 +351,7 @@ internal class Program
                 swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{scheme}://{httpReq.Host.Value}{basePath}" } };
             });
 
-            options.SerializeAsV2 = false;
+            options.OpenApiVersion = Microsoft.OpenApi.OpenApiSpecVersion.OpenApi3_0;
             options.RouteTemplate = "swagger/{documentName}/openapiV3.json";
         });
 

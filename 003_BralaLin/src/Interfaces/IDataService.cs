@@ -16,5 +16,6 @@ namespace BralaLin.Interfaces
         Task<bool> RestoreBdAsync(string pdvDbName, string extractPath);
         Task<bool> CreateBDPdvVentasAsync();
         Task<bool> CheckDatabaseSchemaAsync();
+        Task<bool> IsThisAValidEmpresa(int idEmpresa);
     }
 }

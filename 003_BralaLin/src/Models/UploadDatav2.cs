@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data;
-using LordaTec_PublicVariables.Interfaces;
+using RalsaRo.Interfaces;
 
 namespace BralaLin.Models
 {

@@ -933,5 +933,14 @@ WITH MOVE @dataLogicalName TO @mdfPath,
 
             return bRet;
         }
+
+        /// <summary>
+        /// An empresa is valid when its id is listed in the setting Empresas.
+        /// </summary>
+        public Task<bool> IsThisAValidEmpresa(int idEmpresa)
+        {
+            var empresas = _configuration.GetSection("Empresas").Get<int[]>() ?? [];
+            return Task.FromResult(empresas.Contains(idEmpresa));
+        }
     }
 }
