@@ -53,6 +53,7 @@ internal class Program
 
         var builder = WebApplication.CreateBuilder(args);
         string docName = builder.Configuration["SwaggerUI:Name"] ?? string.Empty;
+        rootDataPath = builder.Configuration["RootDataPath"] ?? rootDataPath;
 
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddOutputCache(options =>

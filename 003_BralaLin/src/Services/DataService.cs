@@ -935,12 +935,22 @@ WITH MOVE @dataLogicalName TO @mdfPath,
         }
 
         /// <summary>
-        /// An empresa is valid when its id is listed in the setting Empresas.
+        /// An empresa is valid when its id is listed in the setting Empresas and its sales database
+        /// is ready: it exists, or is restored from its .7z, or is created from the scripts; then
+        /// the schema check must pass.
         /// </summary>
-        public Task<bool> IsThisAValidEmpresa(int idEmpresa)
+        public async Task<bool> IsThisAValidEmpresa(int idEmpresa)
         {
             var empresas = _configuration.GetSection("Empresas").Get<int[]>() ?? [];
-            return Task.FromResult(empresas.Contains(idEmpresa));
+            if (!empresas.Contains(idEmpresa)) return false;
+
+            var pdvDbName = _configuration["PdvDbName"] ?? "BDPdv_Ventas";
+            if (!await CheckDatabaseExists(pdvDbName)
+                && !await RestoreBdAsync(pdvDbName, _configuration["RootDataPath"] ?? AppContext.BaseDirectory)
+                && !await CreateBDPdvVentasAsync())
+                return false;
+
+            return await CheckDatabaseSchemaAsync();
         }
     }
 }
