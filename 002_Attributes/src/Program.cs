@@ -138,7 +138,7 @@ internal class Program
             })
             .WriteTo.Logger(l =>
             {
-                l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs\\webapi_error_.log"), LogEventLevel.Warning,
+                l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs", "webapi_error_.log"), LogEventLevel.Warning,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 10000000, shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
                     retainedFileCountLimit: 28, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
@@ -151,7 +151,7 @@ internal class Program
             })
             .WriteTo.Logger(l =>
             {
-                l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs\\webapi_.log"), LogEventLevel.Verbose,
+                l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs", "webapi_.log"), LogEventLevel.Verbose,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 10000000, shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
                     retainedFileCountLimit: 28, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
