@@ -317,14 +317,19 @@ public class Session(Catalog catalog, string database) : IDisposable
     }
 
     /// <summary>
-    /// The column's declared type, when it comes straight from a table column.
+    /// The column's declared type, with its size, when it comes straight from a table column.
     /// </summary>
-    private static string? DeclaredType(SqliteDataReader reader, int ordinal)
+    private string? DeclaredType(SqliteDataReader reader, int ordinal)
     {
         try
         {
             var schema = reader.GetColumnSchema()[ordinal];
-            return schema.BaseColumnName != null ? schema.DataTypeName : null;
+            if (schema.BaseColumnName == null) return null;
+            using var cmd = Connection.CreateCommand();
+            cmd.CommandText = "SELECT type FROM pragma_table_info(@table) WHERE name = @column";
+            cmd.Parameters.AddWithValue("@table", schema.BaseTableName);
+            cmd.Parameters.AddWithValue("@column", schema.BaseColumnName);
+            return cmd.ExecuteScalar() as string ?? schema.DataTypeName;
         }
         catch (Exception)
         {

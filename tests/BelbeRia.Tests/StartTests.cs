@@ -1,0 +1,36 @@
+using System.Net;
+using Xunit;
+
+namespace BelbeRia.Tests;
+
+public class StartTests
+{
+    [Theory]
+    [InlineData]
+    [InlineData("uno")]
+    [InlineData("9")]
+    public void StartEndsWithoutAValidEmpresa(params string[] args)
+    {
+        var process = Programs.StartWebApi(SqlServerStandIn.Shared, args);
+        Assert.True(process.WaitForExit(60000), "The program kept running.");
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    [Fact]
+    public async Task MaintenanceModeAnswers503()
+    {
+        using var sqlServer = new SqlServerStandIn();
+        var process = Programs.StartWebApi(sqlServer, ["1"], new Dictionary<string, string> { ["MaintenanceMode"] = "true" });
+        try
+        {
+            Assert.True(await Programs.ServesAsync(process));
+            using var response = await Programs.Http.GetAsync("/health/ready");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+            Assert.Equal("Service is undergoing maintenance. Please try again later.", await response.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            Programs.Stop(process);
+        }
+    }
+}
