@@ -18,6 +18,7 @@ namespace BelbeRia.Tests;
 public sealed class WebApiFixture : IAsyncLifetime
 {
     public SqlServerStandIn SqlServer => SqlServerStandIn.Shared;
+    public string RootDataPath { get; } = Programs.NewFolder();
     public bool FolderWasEmpty { get; private set; }
     public bool FirstStartServed { get; private set; }
     private Process? _webApi;
@@ -28,7 +29,7 @@ public sealed class WebApiFixture : IAsyncLifetime
         var first = Programs.StartWebApi(SqlServer, ["1"]);
         FirstStartServed = await Programs.ServesAsync(first);
         Programs.Stop(first);
-        _webApi = Programs.StartWebApi(SqlServer, ["1"]);
+        _webApi = Programs.StartWebApi(SqlServer, ["1"], new Dictionary<string, string> { ["RootDataPath"] = RootDataPath });
         Assert.True(await Programs.ServesAsync(_webApi), "The second start did not serve.");
     }
 
@@ -123,10 +124,11 @@ public class WebApiTests(WebApiFixture fixture)
         return new UploadDatav2 { Status = status, Client = "1", Site = "1", SiteName = "Centro", SalesDate = salesDate, Data = Convert.ToBase64String(await SubsFuncsGeneric.CompressStringV2Async(json)) };
     }
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(UploadDatav2 upload, string? apiKey)
+    private static async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(UploadDatav2 upload, string? apiKey, string? salesDateHeader = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/Upload") { Content = JsonContent.Create(upload) };
         if (apiKey != null) request.Headers.Add("X-Api-Key", apiKey);
+        if (salesDateHeader != null) request.Headers.Add("x-salesdate", salesDateHeader);
         using var response = await Programs.Http.SendAsync(request);
         return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone());
     }
@@ -188,5 +190,19 @@ public class WebApiTests(WebApiFixture fixture)
         (status, body) = await PostAsync(await UploadAsync(DateTime.Today.AddDays(-3), "100"), ApiKey);
         Assert.Equal("500", body.GetProperty("status").GetString());
         Assert.Equal("Error", body.GetProperty("msg").GetString());
+    }
+
+    [Fact]
+    public async Task RequestsAreLoggedToFilesAndGetsAreCached()
+    {
+        await PostAsync(await UploadAsync(DateTime.Today.AddDays(-5), "100"), ApiKey, "2026/01/02");
+        var logs = Path.Combine(fixture.RootDataPath, "Logs");
+        var logged = "";
+        for (var i = 0; i < 20 && !logged.Contains("SalesDate: 2026/01/02"); i++, await Task.Delay(250))
+            logged = string.Concat(Directory.GetFiles(logs, "webapi_2*.log").Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+        Assert.Matches(@"HTTP POST /api/Upload responded 200 in [\d.]+ ms, SalesDate: 2026/01/02", logged);
+
+        var first = await Programs.Http.GetStringAsync("/health/ready");
+        Assert.Equal(first, await Programs.Http.GetStringAsync("/health/ready"));
     }
 }
