@@ -94,20 +94,14 @@ public class Catalog
         return connection;
     }
 
+    /// <summary>
+    /// DATEADD as this project sends it: a number of days.
+    /// </summary>
     private static string DateAdd(string unit, double number, string date)
     {
-        var d = DateTime.Parse(date, CultureInfo.InvariantCulture);
-        d = unit.ToLowerInvariant() switch
-        {
-            "year" or "yy" or "yyyy" => d.AddYears((int)number),
-            "month" or "mm" or "m" => d.AddMonths((int)number),
-            "day" or "dd" or "d" => d.AddDays(number),
-            "hour" or "hh" => d.AddHours(number),
-            "minute" or "mi" or "n" => d.AddMinutes(number),
-            "second" or "ss" or "s" => d.AddSeconds(number),
-            _ => throw new SqlError(155, $"'{unit}' is not a recognized dateadd option.")
-        };
-        return d.ToString(DateFormat, CultureInfo.InvariantCulture);
+        if (!unit.Equals("day", StringComparison.OrdinalIgnoreCase) && unit != "dd" && unit != "d")
+            throw new SqlError(155, $"'{unit}' is not a recognized dateadd option.");
+        return DateTime.Parse(date, CultureInfo.InvariantCulture).AddDays(number).ToString(DateFormat, CultureInfo.InvariantCulture);
     }
 }
 
