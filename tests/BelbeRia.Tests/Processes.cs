@@ -85,7 +85,7 @@ public static class Programs
         {
             try
             {
-                using var response = await new HttpClient().GetAsync("http://127.0.0.1:5017/health/ready");
+                using var response = await Http.GetAsync("/health/ready");
                 return true;
             }
             catch (HttpRequestException)
