@@ -58,7 +58,7 @@ internal class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddOutputCache(options =>
         {
-            options.AddBasePolicy(build => build.Cache());
+            options.AddBasePolicy(build => build.Cache().SetVaryByHeader("X-Api-Key"));
             options.DefaultExpirationTimeSpan = TimeSpan.FromSeconds(cacheDuration);
             options.AddPolicy("OutputCacheWithAuthPolicy", OutputCacheWithAuthPolicy.Instance);
             options.AddPolicy("NoCache", opt => opt.NoCache());
@@ -336,8 +336,8 @@ internal class Program
         {
             options.PreSerializeFilters.Add((swagger, httpReq) =>
             {
-                if (string.IsNullOrEmpty(scheme)) scheme = httpReq.Scheme;
-                swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{scheme}://{httpReq.Host.Value}{basePath}" } };
+                string requestScheme = string.IsNullOrEmpty(scheme) ? httpReq.Scheme : scheme;
+                swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{requestScheme}://{httpReq.Host.Value}{basePath}" } };
             });
 
             options.OpenApiVersion = Microsoft.OpenApi.OpenApiSpecVersion.OpenApi2_0;
@@ -348,8 +348,8 @@ internal class Program
         {
             options.PreSerializeFilters.Add((swagger, httpReq) =>
             {
-                if (string.IsNullOrEmpty(scheme)) scheme = httpReq.Scheme;
-                swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{scheme}://{httpReq.Host.Value}{basePath}" } };
+                string requestScheme = string.IsNullOrEmpty(scheme) ? httpReq.Scheme : scheme;
+                swagger.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{requestScheme}://{httpReq.Host.Value}{basePath}" } };
             });
 
             options.OpenApiVersion = Microsoft.OpenApi.OpenApiSpecVersion.OpenApi3_0;
@@ -369,11 +369,12 @@ internal class Program
             options.EnableTryItOutByDefault();
             options.EnableDeepLinking();
         });
-        app.UseHangfireDashboard("/hangfire", new DashboardOptions
-        {
-            Authorization = new[] { new HangfireCustomAuthorization() },
-            IsReadOnlyFunc = (DashboardContext context) => false
-        });
+        if (builder.Configuration.GetConnectionString("Hangfire") != string.Empty)
+            app.UseHangfireDashboard("/hangfire", new DashboardOptions
+            {
+                Authorization = new[] { new HangfireCustomAuthorization() },
+                IsReadOnlyFunc = (DashboardContext context) => false
+            });
 
         app.UseHealthChecks(hUrl, new HealthCheckOptions()
         {
@@ -395,12 +396,12 @@ internal class Program
         app.UseDeveloperExceptionPage();
 #endif
         app.UseWhen(context => !context.Request.Path.StartsWithSegments("/health"), b => b.UseHttpsRedirection());
+        app.UseDefaultFiles();
         app.UseStaticFiles();
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers().RequireAuthorization();
 
-        app.UseDefaultFiles();
         app.Run();
         #endregion
 

@@ -33,4 +33,21 @@ public class StartTests
             Programs.Stop(process);
         }
     }
+
+    [Fact]
+    public async Task WithoutAHangfireConnectionTheApiStartsWithoutItsDashboard()
+    {
+        using var sqlServer = new SqlServerStandIn();
+        var process = Programs.StartWebApi(sqlServer, ["1"], new Dictionary<string, string> { ["ConnectionStrings__Hangfire"] = "" });
+        try
+        {
+            Assert.True(await Programs.ServesAsync(process), "The program ended at start.");
+            using var response = await Programs.Http.GetAsync("/hangfire");
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        }
+        finally
+        {
+            Programs.Stop(process);
+        }
+    }
 }
