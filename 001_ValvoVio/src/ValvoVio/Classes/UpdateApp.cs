@@ -98,7 +98,8 @@ internal class UpdateApp
             await DownloadFileV2Async(fileData.Url, downloadedFilePath);
 
             // Start the process
-            this.StartProcess(downloadedFilePath, "/VERYSILENT /SUPPRESSMSGBOXES /FORCECLOSEAPPLICATIONS");
+            if (!this.StartProcess(downloadedFilePath, "/VERYSILENT /SUPPRESSMSGBOXES /FORCECLOSEAPPLICATIONS"))
+                MessageBox.Show("Error al iniciar el instalador - " + downloadedFilePath, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         catch (Exception ex)
         {
@@ -136,7 +137,7 @@ internal class UpdateApp
             FileName = filePath,
             WorkingDirectory = Path.GetDirectoryName(filePath),
             Arguments = arguments,
-            UseShellExecute = false,
+            UseShellExecute = true,
             Verb = "runas",
 
             WindowStyle = ProcessWindowStyle.Minimized,
