@@ -18,8 +18,8 @@ namespace BralaLin
             {
                 await gzip.WriteAsync(buffer);
                 await gzip.FlushAsync();
-                return ms.ToArray();
             }
+            return ms.ToArray();
         }
 
         public static async ValueTask<string> DecompressStringAsync(byte[] compressedData)

@@ -18,7 +18,10 @@ public class LibraryTests
     [Fact]
     public async Task CompressedTextComesBackUnchanged()
     {
-        Assert.Equal(Text, await SubsFuncsGeneric.DecompressStringAsync(await SubsFuncsGeneric.CompressStringAsync(Text)));
+        var gzipped = await SubsFuncsGeneric.CompressStringAsync(Text);
+        Assert.Equal(Text, await SubsFuncsGeneric.DecompressStringAsync(gzipped));
+        // A complete gzip member ends with the length of the text it holds.
+        Assert.Equal(BitConverter.GetBytes(System.Text.Encoding.UTF8.GetByteCount(Text)), gzipped[^4..]);
         Assert.Equal(Text, await SubsFuncsGeneric.DecompressStringV2Async(await SubsFuncsGeneric.CompressStringV2Async(Text)));
 
         var source = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Text));

@@ -135,7 +135,7 @@ namespace BralaLin.Services
                             Size = size,
                             SiteName = stats.SiteName,
                             Guid = guid,
-                            Reports = stats.Data.Tables.Count
+                            Reports = 0
                         };
 
                         using (LogContext.PushProperty("Uploads", true))
