@@ -37,8 +37,8 @@ public class DataServiceTests
         using (var connection = new SqlConnection(sqlServer.ConnectionString + ";Database=master"))
         {
             connection.Open();
-            new SqlCommand(File.ReadAllText(Path.Combine(Programs.Root, "002_Attributes", "src", "BDPdvVentas.sql")), connection).ExecuteNonQuery();
-            new SqlCommand(File.ReadAllText(Path.Combine(Programs.Root, "002_Attributes", "src", "BDPdvVentasData.sql")), connection).ExecuteNonQuery();
+            new SqlCommand(File.ReadAllText(Path.Combine(Programs.Root, "BelbeRia", "BDPdvVentas.sql")), connection).ExecuteNonQuery();
+            new SqlCommand(File.ReadAllText(Path.Combine(Programs.Root, "BelbeRia", "BDPdvVentasData.sql")), connection).ExecuteNonQuery();
         }
         var work = Programs.NewFolder();
         File.Copy(Path.Combine(sqlServer.Folder, "BDPdv_Ventas.sqlite"), Path.Combine(work, "BDRestore.bak"));

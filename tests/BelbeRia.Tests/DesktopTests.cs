@@ -26,7 +26,7 @@ public sealed class DisplayFixture : IDisposable
 /// </summary>
 public class DesktopTests(DisplayFixture display) : IClassFixture<DisplayFixture>
 {
-    private static readonly string ExeDir = Path.Combine(Programs.Root, "001_ValvoVio", "src", "bin", Programs.Configuration, "net48");
+    private static readonly string ExeDir = Path.Combine(Programs.Root, "ValvoVio", "bin", Programs.Configuration, "net48");
 
     private static Process StartUpdateServer(int port, params string[] installers)
     {

@@ -14,7 +14,7 @@ public static class Programs
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
     public static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    public static readonly string WebDir = Path.Combine(Root, "002_Attributes", "src", "bin", Configuration, "net10.0");
+    public static readonly string WebDir = Path.Combine(Root, "BelbeRia", "bin", Configuration, "net10.0");
     public static readonly HttpClient Http = new() { BaseAddress = new Uri("http://127.0.0.1:5017"), Timeout = TimeSpan.FromSeconds(60) };
 
     private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "BelbeRia.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
@@ -62,7 +62,7 @@ public static class Programs
     }
 
     /// <summary>
-    /// The web API as `dotnet run --project 002_Attributes/src -- args` starts it, pointed at a
+    /// The web API as `dotnet run --project BelbeRia -- args` starts it, pointed at a
     /// SQL Server stand-in.
     /// </summary>
     public static Process StartWebApi(SqlServerStandIn sqlServer, string[] args, IDictionary<string, string>? settings = null)
