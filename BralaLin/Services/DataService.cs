@@ -299,12 +299,12 @@ namespace BralaLin.Services
 
                 // Any trailing semicolons are trimmed and exactly one is added before the database
                 // name. For example, "Server=x;;" becomes "Server=x;Database=BDPdv".
-                var connection = _contextService.MsSqlConn?.TrimEnd(';') + ";";
+                var connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";";
                 var database = _contextService.PdvDbName;
 
-                connection += "Database=" + database;
+                connectionString += "Database=" + database;
 
-                var sqlConn = new SqlConnection(connection);
+                var sqlConn = new SqlConnection(connectionString);
                 try
                 {
                     await sqlConn.OpenAsync().ConfigureAwait(false);
@@ -341,32 +341,32 @@ namespace BralaLin.Services
         /// Moves the now flag from nowAnt to now on rows that have the given status. Tables
         /// starting with "sales" have unprefixed column names here.
         /// </summary>
-        private async Task<bool> SetNowRowsAsync(string dt, int now, int nowAnt, int status, string guid, string ip, string method, string path, string user)
+        private async Task<bool> SetNowRowsAsync(string tableName, int now, int nowAnt, int status, string guid, string ip, string method, string path, string user)
         {
             var res = false;
 
             try
             {
-                if (!IsSafeTableName(dt))
-                    throw new ArgumentException("Invalid table name", nameof(dt));
+                if (!IsSafeTableName(tableName))
+                    throw new ArgumentException("Invalid table name", nameof(tableName));
 
-                var sfolio = dt + "_";
+                var columnPrefix = tableName + "_";
 
-                if (dt.StartsWith("sales"))
+                if (tableName.StartsWith("sales"))
                 {
-                    sfolio = string.Empty;
+                    columnPrefix = string.Empty;
                 }
 
                 // Only the table and prefix are interpolated. The values go in as parameters.
-                var query = $"UPDATE {dt} SET {sfolio}now = @now WHERE {sfolio}now = @nowAnt AND {sfolio}status = @status;";
+                var query = $"UPDATE {tableName} SET {columnPrefix}now = @now WHERE {columnPrefix}now = @nowAnt AND {columnPrefix}status = @status;";
 
-                var connection = _contextService.MsSqlConn?.TrimEnd(';') + ";";
+                var connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";";
                 var database = _contextService.PdvDbName;
 
-                connection += "Database=" + database;
+                connectionString += "Database=" + database;
 
-                var connection1 = new SqlConnection(connection);
-                var command = new SqlCommand(query, connection1);
+                var connection = new SqlConnection(connectionString);
+                var command = new SqlCommand(query, connection);
                 try
                 {
                     command.Parameters.Clear();
@@ -378,21 +378,21 @@ namespace BralaLin.Services
                     command.Parameters.Add("@status", SqlDbType.Int);
                     command.Parameters["@status"].Value = status;
 
-                    await connection1.OpenAsync();
+                    await connection.OpenAsync();
                     await command.ExecuteNonQueryAsync();
-                    await connection1.CloseAsync();
+                    await connection.CloseAsync();
 
                     res = true;
                 }
                 finally
                 {
                     if (command != null) await command.DisposeAsync();
-                    if (connection1 != null) await connection1.DisposeAsync();
+                    if (connection != null) await connection.DisposeAsync();
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - {Message} // Datatable: {DataTable} {Now} {Status}", guid, ip, 500, method, path, user, "SetNowRowsAsync", dt, now, status);
+                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - {Message} // Datatable: {DataTable} {Now} {Status}", guid, ip, 500, method, path, user, "SetNowRowsAsync", tableName, now, status);
 
                 res = false;
             }
@@ -406,31 +406,31 @@ namespace BralaLin.Services
         /// now on rows older than yesterday. Deleting before promoting is what keeps the new rows
         /// from being deleted too.
         /// </summary>
-        private async Task<bool> UpdateInsertedRowsAsync(string dt, DateTime? salesdate, int now, string guid, string ip, string method, string path, string user)
+        private async Task<bool> UpdateInsertedRowsAsync(string tableName, DateTime? salesdate, int now, string guid, string ip, string method, string path, string user)
         {
             try
             {
-                if (!IsSafeTableName(dt))
-                    throw new ArgumentException("Invalid table name", nameof(dt));
+                if (!IsSafeTableName(tableName))
+                    throw new ArgumentException("Invalid table name", nameof(tableName));
 
-                var sfolio = dt + "_";
+                var columnPrefix = tableName + "_";
 
                 var query = string.Empty;
 
                 // When the upload is marked now = 1, the rows that are currently live lose that
                 // flag first, so the new rows can take it over.
-                if (dt.Contains("cta") || dt.Contains("cdx") || dt.Contains("pag") || dt.StartsWith("sales"))
+                if (tableName.Contains("cta") || tableName.Contains("cdx") || tableName.Contains("pag") || tableName.StartsWith("sales"))
                 {
                     //UPDATE SOLO SI NOW=1
                     if (now == 1)
-                        query += $"UPDATE {dt} SET {sfolio}now = 0 WHERE {sfolio}now = 1 AND {sfolio}status = 1;";
+                        query += $"UPDATE {tableName} SET {columnPrefix}now = 0 WHERE {columnPrefix}now = 1 AND {columnPrefix}status = 1;";
                 }
 
                 // On dated tables only the uploaded date's rows are replaced. Other tables are
                 // replaced in full: all status-1 rows go and every status-0 row becomes current.
-                query += $"DELETE FROM {dt} WHERE {sfolio}status = 1";
+                query += $"DELETE FROM {tableName} WHERE {columnPrefix}status = 1";
 
-                if (dt.Contains("cta") || dt.Contains("cdx") || dt.Contains("pag") || dt.StartsWith("sales"))
+                if (tableName.Contains("cta") || tableName.Contains("cdx") || tableName.Contains("pag") || tableName.StartsWith("sales"))
                 {
                     // A missing date is only logged. The statement is still built with @salesdate,
                     // and a null date matches no rows.
@@ -439,23 +439,23 @@ namespace BralaLin.Services
                         _logger.LogError($"Error in salesdate_1 {salesdate}");
                     }
 
-                    query += " AND " + sfolio + "fechaventa = @salesdate;";
+                    query += " AND " + columnPrefix + "fechaventa = @salesdate;";
                 }
                 else
                 {
                     query += ";";
                 }
 
-                query += $"UPDATE {dt} SET {sfolio}status = 1 WHERE {sfolio}status = 0";
+                query += $"UPDATE {tableName} SET {columnPrefix}status = 1 WHERE {columnPrefix}status = 0";
 
-                if (dt.Contains("cta") || dt.Contains("cdx") || dt.Contains("pag") || dt.StartsWith("sales"))
+                if (tableName.Contains("cta") || tableName.Contains("cdx") || tableName.Contains("pag") || tableName.StartsWith("sales"))
                 {
                     if (!salesdate.HasValue)
                     {
                         _logger.LogError($"Error in salesdate_2 {salesdate}");
                     }
 
-                    query += " AND " + sfolio + "fechaventa = @salesdate;";
+                    query += " AND " + columnPrefix + "fechaventa = @salesdate;";
                 }
                 else
                 {
@@ -463,7 +463,7 @@ namespace BralaLin.Services
                 }
 
                 //UPDATE SOLO SI NOW=1 y no es dia de la venta
-                if (dt.Contains("cta") || dt.Contains("cdx") || dt.Contains("pag") || dt.StartsWith("sales"))
+                if (tableName.Contains("cta") || tableName.Contains("cdx") || tableName.Contains("pag") || tableName.StartsWith("sales"))
                 {
                     if (!salesdate.HasValue)
                     {
@@ -473,17 +473,17 @@ namespace BralaLin.Services
                     // Clears now on live rows dated before yesterday, relative to the SQL Server
                     // clock, so only recent dates keep the flag.
                     if (now == 1)
-                        query += $"UPDATE {dt} SET {sfolio}now = 0 WHERE {sfolio}now = 1 AND {sfolio}status = 1 AND {sfolio}fechaventa < DATEADD(day, -1, GETDATE());";
+                        query += $"UPDATE {tableName} SET {columnPrefix}now = 0 WHERE {columnPrefix}now = 1 AND {columnPrefix}status = 1 AND {columnPrefix}fechaventa < DATEADD(day, -1, GETDATE());";
                 }
 
 
-                var connection = _contextService.MsSqlConn?.TrimEnd(';') + ";";
+                var connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";";
                 var database = _contextService.PdvDbName;
 
-                connection += "Database=" + database;
+                connectionString += "Database=" + database;
 
-                var connection1 = new SqlConnection(connection);
-                var command = new SqlCommand(query, connection1);
+                var connection = new SqlConnection(connectionString);
+                var command = new SqlCommand(query, connection);
                 try
                 {
                     command.Parameters.Clear();
@@ -491,27 +491,27 @@ namespace BralaLin.Services
 
                     // The parameter is added only for dated tables, because only their statements
                     // reference @salesdate.
-                    if (dt.Contains("cta") || dt.Contains("cdx") || dt.Contains("pag") || dt.StartsWith("sales"))
+                    if (tableName.Contains("cta") || tableName.Contains("cdx") || tableName.Contains("pag") || tableName.StartsWith("sales"))
                     {
                         command.Parameters.Add("@salesdate", SqlDbType.DateTime2);
                         command.Parameters["@salesdate"].Value = salesdate;
                     }
 
-                    await connection1.OpenAsync();
+                    await connection.OpenAsync();
                     await command.ExecuteNonQueryAsync();
-                    await connection1.CloseAsync();
+                    await connection.CloseAsync();
 
                     return true;
                 }
                 finally
                 {
                     if (command != null) await command.DisposeAsync();
-                    if (connection1 != null) await connection1.DisposeAsync();
+                    if (connection != null) await connection.DisposeAsync();
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - UpdateInsertedRowsAsync // Datatable: {DataTable}", guid, ip, 500, method, path, user, dt);
+                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - UpdateInsertedRowsAsync // Datatable: {DataTable}", guid, ip, 500, method, path, user, tableName);
                 return false;
             }
         }
@@ -520,28 +520,28 @@ namespace BralaLin.Services
         /// Deletes every row with the given status. Tables starting with "sales" have unprefixed
         /// column names here.
         /// </summary>
-        private async Task<bool> DeleteStatusRowsAsync(string dt, int status, string guid, string ip, string method, string path, string user)
+        private async Task<bool> DeleteStatusRowsAsync(string tableName, int status, string guid, string ip, string method, string path, string user)
         {
             try
             {
-                if (!IsSafeTableName(dt))
-                    throw new ArgumentException("Invalid table name", nameof(dt));
+                if (!IsSafeTableName(tableName))
+                    throw new ArgumentException("Invalid table name", nameof(tableName));
 
-                var sfolio = dt + "_";
+                var columnPrefix = tableName + "_";
 
-                if (dt.StartsWith("sales"))
+                if (tableName.StartsWith("sales"))
                 {
-                    sfolio = string.Empty;
+                    columnPrefix = string.Empty;
                 }
 
-                var query = $"DELETE FROM {dt} WHERE {sfolio}status = @status;";
+                var query = $"DELETE FROM {tableName} WHERE {columnPrefix}status = @status;";
 
-                var connection = _contextService.MsSqlConn?.TrimEnd(';') + ";";
+                var connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";";
                 var database = _contextService.PdvDbName;
 
-                connection += "Database=" + database;
-                var connection1 = new SqlConnection(connection);
-                var command = new SqlCommand(query, connection1);
+                connectionString += "Database=" + database;
+                var connection = new SqlConnection(connectionString);
+                var command = new SqlCommand(query, connection);
                 try
                 {
                     command.Parameters.Clear();
@@ -549,20 +549,20 @@ namespace BralaLin.Services
                     command.Parameters.Add("@status", SqlDbType.Int);
                     command.Parameters["@status"].Value = status;
 
-                    await connection1.OpenAsync();
+                    await connection.OpenAsync();
                     await command.ExecuteNonQueryAsync();
-                    await connection1.CloseAsync();
+                    await connection.CloseAsync();
                     return true;
                 }
                 finally
                 {
                     if (command != null) await command.DisposeAsync();
-                    if (connection1 != null) await connection1.DisposeAsync();
+                    if (connection != null) await connection.DisposeAsync();
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - DeleteStatusRowsAsync // Datatable: {DataTable} {Status}", guid, ip, 500, method, path, user, dt, status);
+                _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - DeleteStatusRowsAsync // Datatable: {DataTable} {Status}", guid, ip, 500, method, path, user, tableName, status);
                 return false;
             }
         }
@@ -586,12 +586,12 @@ namespace BralaLin.Services
                             "    VALUES (source.data_salesdate, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP);";
 
 
-                var connection = _contextService.MsSqlConn?.TrimEnd(';') + ";";
+                var connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";";
                 var database = _contextService.PdvDbName;
 
-                connection += "Database=" + database;
-                var connection1 = new SqlConnection(connection);
-                var command = new SqlCommand(query, connection1);
+                connectionString += "Database=" + database;
+                var connection = new SqlConnection(connectionString);
+                var command = new SqlCommand(query, connection);
                 try
                 {
                     command.Parameters.Clear();
@@ -599,14 +599,14 @@ namespace BralaLin.Services
                     command.Parameters.Add("@data_salesdate", SqlDbType.DateTime2);
                     command.Parameters["@data_salesdate"].Value = salesdate;
 
-                    await connection1.OpenAsync();
+                    await connection.OpenAsync();
                     await command.ExecuteNonQueryAsync();
-                    await connection1.CloseAsync();
+                    await connection.CloseAsync();
                 }
                 finally
                 {
                     if (command != null) await command.DisposeAsync();
-                    if (connection1 != null) await connection1.DisposeAsync();
+                    if (connection != null) await connection.DisposeAsync();
                 }
             }
             catch (Exception ex)
@@ -625,10 +625,10 @@ namespace BralaLin.Services
 
             try
             {
-                var connection = _configuration["ConnectionStrings:MSSqlConnection"]?.TrimEnd(';') + ";";
-                connection += "Database=master";
+                var connectionString = _configuration["ConnectionStrings:MSSqlConnection"]?.TrimEnd(';') + ";";
+                connectionString += "Database=master";
 
-                using var conn = new SqlConnection(connection);
+                using var conn = new SqlConnection(connectionString);
                 conn.Open();
 
                 using var sqlCommand = new SqlCommand("SELECT * FROM master.dbo.sysdatabases WHERE name=@database", conn);
