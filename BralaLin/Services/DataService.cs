@@ -53,11 +53,6 @@ namespace BralaLin.Services
             var stw = new Stopwatch();
             stw.Start();
 
-            UploadDataResponsev2 jm = new UploadDataResponsev2
-            {
-                Status = "200"
-            };
-
             try
             {
                 // Only uploads the site itself marked as "200" and that carry a payload are
@@ -84,49 +79,15 @@ namespace BralaLin.Services
 
                     // Decimal parsing keeps amounts from passing through double, so a value such
                     // as 0.1 is stored exactly instead of being rounded.
-                    var tables = stats.Data.Tables?.Cast<DataTable>().Count(dt => dt.Rows.Count > 0);
-
                     client = stats.Client;
                     site = stats.Site;
-                    var fechacreacion = stats.CreationDateTimeUtc;
                     var salesdate = stats.SalesDate;
-                    var siteName = stats.SiteName;
-                    var sstem = stats.System;
                     var now = stats.Now;
-                    var generateReportsVersion = stats.GenerateReportsVersion ?? string.Empty;
                     var data = stats.Data;
-                    var elapsedTime = stats.ElapsedTime;
-                    var NewSalesDate = stats.NewSalesDate;
-                    var NewSalesYear = stats.NewSalesYear;
-                    var YearToCalculate = stats.YearToCalculate;
-                    var timeZoneOffset = stats.TimeZoneOffset ?? string.Empty;
-                    var isBatch = stats.IsBatch;
-                    var batchId = stats.BatchId;
-                    var osVersion = stats.osVersion;
-                    var netVersion = stats.netVersion;
-                    var pdvVersion = stats.pdvVersion;
-                    var backendPdvVersion = stats.backendPdvVersion;
-
-                    // The version strings are normalised so that null and empty are treated the
-                    // same from here on.
-                    if (string.IsNullOrEmpty(netVersion))
-                    {
-                        netVersion = "";
-                    }
-
-                    if (string.IsNullOrEmpty(pdvVersion))
-                    {
-                        pdvVersion = "";
-                    }
-
-                    if (string.IsNullOrEmpty(backendPdvVersion))
-                    {
-                        backendPdvVersion = "";
-                    }
 
                     if (data.Tables == null)
                     {
-                        var jo = new UploadDataResponsev2
+                        var emptyResponse = new UploadDataResponsev2
                         {
                             Status = "500",
                             Msg = "Empty sales data",
@@ -143,7 +104,7 @@ namespace BralaLin.Services
                             _logger.LogWarning("SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - Empty sales data {Client} {Site}", guid, ip, 100, method, path, user, client, site);
                         }
                         stw.Stop();
-                        return jo;
+                        return emptyResponse;
                     }
 
                     // First pass: add the bookkeeping columns while table and column names still
@@ -240,7 +201,7 @@ namespace BralaLin.Services
                     // recorded either way.
                     await SaveJsonDataAsync(strDSetDec, salesdate, guid, ip, method, path, user);
 
-                    var j = new UploadDataResponsev2
+                    var response = new UploadDataResponsev2
                     {
                         Status = "202",
                         Msg = "Procesados - " + salesdate.ToString("yyyy-MM-dd"),
@@ -254,7 +215,7 @@ namespace BralaLin.Services
 
                     stw.Stop();
 
-                    return j;
+                    return response;
                 }
             }
             catch (Exception ex)
@@ -263,7 +224,7 @@ namespace BralaLin.Services
                 _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - CreateUpdateUploadAsync // {Client}  {Site}", guid, ip, 500, method, path, user, client, site);
             }
 
-            var j1 = new UploadDataResponsev2
+            var errorResponse = new UploadDataResponsev2
             {
                 Status = "500",
                 Msg = "Error",
@@ -275,7 +236,7 @@ namespace BralaLin.Services
 
             stw.Stop();
 
-            return j1;
+            return errorResponse;
         }
 
         /// <summary>
