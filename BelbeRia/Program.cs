@@ -141,7 +141,7 @@ internal class Program
                 l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs", "webapi_error_.log"), LogEventLevel.Warning,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 10000000, shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
-                    retainedFileCountLimit: 28, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
+                    retainedFileCountLimit: daysHistory, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
                 l.Filter.ByExcluding("RequestUri = '" + hUrl + "'");
                 l.Filter.ByExcluding("RequestPath like '/swagger%'");
                 l.Filter.ByExcluding("RequestPath like '/favicon%'");
@@ -154,7 +154,7 @@ internal class Program
                 l.WriteTo.Async(a => a.File(Path.Combine(rootDataPath, "Logs", "webapi_.log"), LogEventLevel.Verbose,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 10000000, shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
-                    retainedFileCountLimit: 28, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
+                    retainedFileCountLimit: daysHistory, retainedFileTimeLimit: new TimeSpan(daysHistory, 0, 0, 0)), bufferSize: 500);
                 l.Filter.ByExcluding("RequestUri = '" + hUrl + "'");
                 l.Filter.ByExcluding("RequestPath like '/health%' and StatusCode < 400");
                 l.Filter.ByExcluding("RequestPath like '/ui%'");
@@ -285,9 +285,9 @@ internal class Program
             // Customize the message template
             StringValues salesdate = new StringValues(string.Empty);
             if (showIpLogs)
-                options.MessageTemplate = "{ClientIp} {RequestScheme} {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms, SalesDate: {SalesDate}, SessionID: {Guid})".TrimEnd();
+                options.MessageTemplate = "{ClientIp} {RequestScheme} {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms, SalesDate: {SalesDate}, SessionID: {Guid})";
             else
-                options.MessageTemplate = "{RequestScheme} {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms, SalesDate: {SalesDate}, SessionID: {Guid}".TrimEnd();
+                options.MessageTemplate = "{RequestScheme} {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms, SalesDate: {SalesDate}, SessionID: {Guid}";
 
             // Emit information-level events
             options.GetLevel = (httpContext, elapsed, ex) => LogEventLevel.Information;
@@ -295,8 +295,8 @@ internal class Program
             // Attach additional properties to the request completion event
             options.EnrichDiagnosticContext = (diagnosticContext, httpContext) =>
             {
-                diagnosticContext.Set("RequestScheme", httpContext.Request.Scheme.ToString().ToUpper());
-                diagnosticContext.Set("Guid", httpContext.Request.HttpContext.TraceIdentifier);
+                diagnosticContext.Set("RequestScheme", httpContext.Request.Scheme.ToUpper());
+                diagnosticContext.Set("Guid", httpContext.TraceIdentifier);
                 httpContext.Request.Headers.TryGetValue("x-salesdate", out salesdate);
                 if (string.IsNullOrEmpty(salesdate.ToString()))
                     salesdate = "2000/01/01";
