@@ -29,8 +29,7 @@ namespace BralaLin
             // StreamReader uses its default encoding detection, so this matches the UTF-8 bytes
             // written by the compress methods.
             using var reader = new StreamReader(gzip);
-            string result = await reader.ReadToEndAsync();
-            return result;
+            return await reader.ReadToEndAsync();
         }
 
         public static async ValueTask<byte[]> CompressStringV2Async(string text)

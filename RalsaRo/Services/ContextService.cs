@@ -44,8 +44,6 @@ public class ContextService : IContextService
         User = "anonymous@email.com";
         Role = "users";
         Userid = 0;
-        MsSqlConn = _configuration.GetConnectionString("MSSqlConnection");
-        // Overwrites the line above; the value read by key path is the one kept.
         MsSqlConn = _configuration["ConnectionStrings:MSSqlConnection"];
         PdvDbName = _configuration["PdvDbName"];
         
