@@ -27,7 +27,6 @@ namespace ValvoVio
                 //Date of build on hour of all read
                 Convert.ToDateTime("1/1/" + hour.ToString());
                 joindate = File.GetLastWriteTime(file).ToLongTimeString();
-                File.GetLastWriteTime(file).ToShortDateString();
                 DateTime buildTimehour = DateTime.Parse(joindate);
 
                 //Build hour on zulu time UTC
@@ -80,7 +79,6 @@ namespace ValvoVio
                 //Date of build on hour of all read
                 Convert.ToDateTime("1/1/" + hour.ToString());
                 joindate = File.GetLastWriteTime(file).ToLongTimeString();
-                File.GetLastWriteTime(file).ToShortDateString();
                 DateTime buildTimehour = DateTime.Parse(joindate);
 
                 //Build hour on zulu time UTC

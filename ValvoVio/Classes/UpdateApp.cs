@@ -66,12 +66,12 @@ internal class UpdateApp
             int FilePrivatePart = fileVersionInfo.FilePrivatePart;
 
 
-            string[] verFiles = fileData.Version.Split('.');
-            int verNit = int.Parse(verFiles[verFiles.Length - 1]);
+            string[] versionParts = fileData.Version.Split('.');
+            int latestPrivatePart = int.Parse(versionParts[versionParts.Length - 1]);
 
 
 
-            if (verNit <= FilePrivatePart)
+            if (latestPrivatePart <= FilePrivatePart)
             {
                 MessageBox.Show("Tiene la ultima version: " + fileData.Version, "Actualización", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -87,7 +87,7 @@ internal class UpdateApp
 
             Directory.CreateDirectory(tempDirectory);
 
-            fileData.FileName ??= verNit + ".exe";  // For NULL
+            fileData.FileName ??= latestPrivatePart + ".exe";  // For NULL
             string downloadedFilePath = Path.Combine(VarGlobals.GlobalRootDocsPath, "installer", fileData.FileName);
 
             string installerRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(tempDirectory)) + Path.DirectorySeparatorChar;
